@@ -246,8 +246,9 @@ public class Bootstrap : MonoBehaviour
         string dir = Path.Combine(Application.temporaryCachePath, "hotdll");
         Directory.CreateDirectory(dir);
         string path = Path.Combine(dir, "GameHot.dll");
-        try { File.WriteAllBytes(path, readPart("GameHot.dll.bytes")); }
-        catch (IOException) { /* khong ghi duoc -> dung lai file cu */ }
+        byte[] code = readPart("GameHot.dll.bytes");
+        try { File.WriteAllBytes(path, code); }
+        catch (IOException) when (File.Exists(path) && File.ReadAllBytes(path).SequenceEqual(code)) { /* khong ghi duoc -> dung lai file cu cung noi dung */ }
         return Assembly.LoadFile(path);
     }
 
@@ -271,7 +272,13 @@ public class Bootstrap : MonoBehaviour
     {
         // Ghi vao thu muc .new roi doi ten thanh thu muc chinh
         string tmp = LocalDir + ".new";
-        try { if (Directory.Exists(tmp)) Directory.Delete(tmp, true); Directory.CreateDirectory(tmp); } catch { }
+        try { if (Directory.Exists(tmp)) Directory.Delete(tmp, true); Directory.CreateDirectory(tmp); }
+        catch (Exception e)
+        {
+            status = "Không lưu được bản cập nhật: " + e.Message + "\nBấm Thử lại.";
+            done(false);
+            yield break;
+        }
         long total = Math.Max(1L, m.files.Sum((HotFile f) => f.s));
         long done0 = 0;
         foreach (HotFile f0 in m.files)

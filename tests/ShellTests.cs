@@ -55,6 +55,10 @@ public class ShellTests : IDisposable
     {
         Lay(Path.Combine(Web, "manifest.json"), Path.Combine(Web, "2"), 2, game);
         Serve();
+        Directory.CreateDirectory(Path.GetDirectoryName(Store));
+        File.WriteAllText(Store + ".new", "");
+        Assert.Contains("Không lưu được bản cập nhật: ", Run(hot));
+        File.Delete(Store + ".new");
         string output = Run(hot);
         Assert.Contains("Đang cập nhật phiên bản mới", output);
         Assert.Contains(Started, output);
@@ -124,6 +128,11 @@ public class ShellTests : IDisposable
         string output = Run("-local");
         Assert.Contains("Lỗi nạp dữ liệu game. Hãy tắt hẳn game và mở lại.", output);
         Assert.False(Directory.Exists(Store));
+        // A stored build without its code doesn't start the code that an earlier run left in the temp folder.
+        Assert.Contains(Started, Run("-local"));
+        Directory.CreateDirectory(Store);
+        File.WriteAllText(Path.Combine(Store, "version.json"), "{\"build\":2}");
+        Assert.DoesNotContain(Started, Run("-local"));
     }
 
     // Writes a manifest naming GameHot.dll.bytes (its size, and its MD5 unless md5 is given) and the file into files.
